@@ -1,0 +1,22 @@
+/*
+ * Builds printer command text that places the product name, the weight with a KG suffix and a
+ * barcode at offsets from x and y, then writes it to a fixed file path; failures are only logged
+ * to the console.
+ */
+namespace BlazorApp1.Services
+{
+    public class PrinterService
+    {
+        public void EtiketYazdir(string urun, string kilo, string barkod, string parti, double x, double y) { try
+            {
+                string zpl = "N\n";
+                zpl += $"A{x},{y},0,4,1,1,N,\"{urun}\"\n";
+                zpl += $"A{x},{y + 50},0,3,1,1,N,\"{kilo} KG\"\n";
+                zpl += $"B{x},{y + 120},0,1,2,2,100,B,\"{barkod}\"\n";
+                zpl += "P1\n";
+                File.WriteAllText(@"C:\temp\etiket.txt", zpl);
+            }
+            catch (Exception ex) { Console.WriteLine("Yazıcı hatası: " + ex.Message); }
+        }
+    }
+}
