@@ -20,6 +20,12 @@ builder.Services.AddRazorComponents()
 
 // A singleton, so every request and circuit shares one lock and one in-memory state.
 builder.Services.AddSingleton(_ => new TerminalService(Path.Combine(builder.Environment.ContentRootPath, "data")));
+builder.Services.AddSingleton<ScaleService>();
+builder.Services.AddSingleton<CloudStockService>();
+builder.Services.AddSingleton<BarcodeService>();
+// One bridge instance serves the pages and endpoints and runs as the background poll loop.
+builder.Services.AddSingleton<LabelBridgeService>();
+builder.Services.AddHostedService(sp => sp.GetRequiredService<LabelBridgeService>());
 
 var app = builder.Build();
 
@@ -41,6 +47,13 @@ app.UseHttpsRedirection();
 
 app.UseAntiforgery();
 
+// The terminal guards run before every route below; catalog, scans and movements are
+// MapTerminal's.
+app.MapTerminal();
+app.MapConnectionDiagnostics();
+app.MapFastLabels();
+app.MapLocalProduction();
+
 app.MapStaticAssets();
 app.MapRazorComponents<App>()
     .AddInteractiveServerRenderMode();
@@ -52,22 +65,6 @@ app.MapPost("/api/terminal/login", (JsonElement body, TerminalService store) =>
         ? Results.Ok() : Results.Unauthorized());
 
 app.MapGet("/api/terminal", (HttpRequest request, TerminalService store) => Authored(request, store) ? Results.Ok(store.Snapshot()) : Results.Unauthorized());
-app.MapGet("/api/terminal/catalog", (HttpRequest request, TerminalService store) => Authored(request, store) ? Results.Ok(store.Catalog()) : Results.Unauthorized());
-app.MapPost("/api/terminal/scans", (HttpRequest request, TerminalService.Scan scan, TerminalService store) =>
-{
-    // Authorization is checked first, so RecordScan runs only for a request that passes Authored.
-    try { return Authored(request, store) ? Results.Ok(store.RecordScan(scan)) : Results.Unauthorized(); }
-    catch (ArgumentException ex) { return Results.BadRequest(new { error = ex.Message }); }
-    catch (InvalidOperationException ex) { return Results.Conflict(new { error = ex.Message }); }
-});
-
-app.MapPost("/api/terminal/movements", (HttpRequest request, TerminalService.Movement movement, TerminalService store) =>
-{
-    try { return Authored(request, store) ? Results.Ok(store.Record(movement)) : Results.Unauthorized(); }
-    catch (ArgumentException ex) { return Results.BadRequest(new { error = ex.Message }); }
-    catch (InvalidOperationException ex) { return Results.Conflict(new { error = ex.Message }); }
-});
-
 app.MapPost("/api/terminal/movements/undo", (HttpRequest request, TerminalService.UndoRequest undo, TerminalService store) =>
 {
     try { return Authored(request, store) ? Results.Ok(store.Undo(undo)) : Results.Unauthorized(); }

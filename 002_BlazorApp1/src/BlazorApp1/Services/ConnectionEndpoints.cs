@@ -54,7 +54,7 @@ public static class ConnectionEndpoints
                         // case-sensitive, and printer is measured after trimming. For example,
                         // "com12" passes and is saved as "COM12".
                         bool Invalid() => port.Length > 0 && !Regex.IsMatch(port, "^COM[1-9][0-9]{0,3}$", RegexOptions.IgnoreCase) ||
-                            ![0, 1200, 2400, 4800, 9600, 19200, 38400, 57600, 115200].Contains(root.GetProperty("baud").GetInt32()) ||
+                            !new[] { 0, 1200, 2400, 4800, 9600, 19200, 38400, 57600, 115200 }.Contains(root.GetProperty("baud").GetInt32()) ||
                             bits is not (7 or 8) || !new[] { "None", "Even", "Odd" }.Contains(parity) ||
                             !new[] { "One", "Two" }.Contains(stop) || string.IsNullOrWhiteSpace(printer) || printer.Length > 500;
                         if (Invalid()) return Results.Json(new { error = "Port, hız veya yazıcı ayarını kontrol edin." }, statusCode: 400);

@@ -626,6 +626,5 @@ public sealed class LabelBridgeService : BackgroundService
 /// <summary>
 /// Fixed catalog of product ids with their display names.
 /// </summary>
-public class LabelProductCatalog{
-public static IReadOnlyList<LabelProduct> LabelProducts{get;}=new[]{new LabelProduct("tavuk","Tavuk"),new LabelProduct("iri-tavuk","İri Tavuk"),new LabelProduct("posetli","Poşetli"),new LabelProduct("kolili","Kolili"),new LabelProduct("kasali","Kasalı"),new LabelProduct("but","But"),new LabelProduct("gogus","Göğüs"),new LabelProduct("kanat","Kanat"),new LabelProduct("ciger","Ciğer"),new LabelProduct("taslik","Taşlık")};
-public record LabelProduct(string Id,string Name);}
+public static partial class LabelProductCatalog{
+public static IReadOnlyList<LabelProduct> LabelProducts{get;}=new[]{new LabelProduct("tavuk","Tavuk"),new LabelProduct("iri-tavuk","İri Tavuk"),new LabelProduct("posetli","Poşetli"),new LabelProduct("kolili","Kolili"),new LabelProduct("kasali","Kasalı"),new LabelProduct("but","But"),new LabelProduct("gogus","Göğüs"),new LabelProduct("kanat","Kanat"),new LabelProduct("ciger","Ciğer"),new LabelProduct("taslik","Taşlık")};}

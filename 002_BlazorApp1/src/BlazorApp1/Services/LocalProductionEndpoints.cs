@@ -6,7 +6,6 @@
  * LabelBridgeService. Any exception thrown inside the actions is returned as a 409 with its
  * message.
  */
-using BlazorApp1.Models;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.JSInterop;

@@ -3,7 +3,6 @@
  * only clean, non-empty frames are yielded. The buffer persists across Push calls, so a frame may
  * span several chunks.
  */
-using BlazorApp1.Models;
 using System.Collections.Generic;
 using System.IO.Ports;
 using System.Linq;

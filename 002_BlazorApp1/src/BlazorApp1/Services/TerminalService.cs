@@ -42,9 +42,9 @@ public sealed class TerminalService
     readonly object gate = new();
 
     /// <summary>
-    /// Creates the folder if needed, then loads terminal.json or starts from a fresh State. If the
-    /// file deserializes to null, for example the JSON text null, it throws IOException instead of
-    /// starting empty.
+    /// Creates the folder if needed, then loads terminal.json or starts from a fresh State with a
+    /// new key. If the file deserializes to null, for example the JSON text null, it throws
+    /// IOException instead of starting empty.
     /// </summary>
     public TerminalService(string directory)
     {
@@ -52,8 +52,9 @@ public sealed class TerminalService
         path = Path.Combine(directory, "terminal.json");
         state = File.Exists(path)
             ? JsonSerializer.Deserialize<State>(File.ReadAllText(path), json) ?? throw new IOException("Terminal kaydı okunamadı.")
-            : new();
-        // A fresh state is written at once, so the file exists from the first start.
+            : new() { Key = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(16)) };
+        // A fresh state gets a random 32-character key and is written at once, so the file
+        // exists, and the operator can read the key there, from the first start.
         if (!File.Exists(path)) Persist(state);
     }
 
