@@ -382,6 +382,8 @@ public sealed class LabelBridgeService : BackgroundService
                     }
                     if (rs.TryGetProperty("job", out var job) && job.ValueKind == JsonValueKind.Object)
                         await PrintRemote(job);
+                    // Sends the printed packages when due; Sync keeps its own error and backoff.
+                    try { await cloud.Sync(); } catch (Exception) { }
                 }
                 if (cloud.Enabled)
                 {

@@ -114,8 +114,9 @@ public static class TerminalEndpoints
         {
             if (!IsLocal(ctx)) return Results.StatusCode(403);
             var path = Path.Combine(AppContext.BaseDirectory, "terminal-dashboard.html");
-            // Lists this host's non-loopback IPv4 addresses as URLs on port 5190.
-            var urls = Dns.GetHostAddresses(Dns.GetHostName()).Where(a => a.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork && !IPAddress.IsLoopback(a)).Select(a => $"http://{a}:5190").ToArray();
+            // Lists this host's non-loopback IPv4 addresses as URLs on port 5121, the port the
+            // program listens on.
+            var urls = Dns.GetHostAddresses(Dns.GetHostName()).Where(a => a.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork && !IPAddress.IsLoopback(a)).Select(a => $"http://{a}:5121").ToArray();
             var addressFile = Path.Combine(AppContext.BaseDirectory, "terminal-address.txt");
             // An address from the file is put first, and Distinct drops it from the list if it is
             // also detected.
