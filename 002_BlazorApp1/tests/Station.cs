@@ -1,9 +1,12 @@
 /*
  * Shared test setup: a temporary folder per test, a terminal store with two depots and one product
  * code, and the station host started through its own Program.cs with the stores moved to that
- * folder.
+ * folder. With a Central handler the host's central link is set; requests come from loopback
+ * unless they name another address in X-Test-Remote.
  */
 using BlazorApp1.Services;
+using System.Net;
+using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.AspNetCore.TestHost;
@@ -43,7 +46,23 @@ public sealed class StationHost : WebApplicationFactory<Program>
     protected override void ConfigureWebHost(IWebHostBuilder builder)
         => builder.ConfigureTestServices(services =>
         {
+            if (Central is not null)
+                File.WriteAllText(Path.Combine(Root, "cloud-connection.json"), """{"url":"https://central.test/api","key":"0123456789abcdef0123456789abcdef"}""");
             services.AddSingleton(Station.Terminal(Root));
             services.AddSingleton(new CloudStockService(Central, Root));
+            services.AddTransient<IStartupFilter, RemoteAddress>();
         });
+
+    sealed class RemoteAddress : IStartupFilter
+    {
+        public Action<IApplicationBuilder> Configure(Action<IApplicationBuilder> next) => app =>
+        {
+            app.Use((ctx, go) =>
+            {
+                ctx.Connection.RemoteIpAddress = IPAddress.Parse(ctx.Request.Headers["X-Test-Remote"].FirstOrDefault() ?? "127.0.0.1");
+                return go(ctx);
+            });
+            next(app);
+        };
+    }
 }
