@@ -33,6 +33,14 @@ public class StokPageTests
 
     static void Submit(IRenderedComponent<Stok> page) => page.Find("form").Submit();
 
+    static void FillOut(IRenderedComponent<Stok> page)
+    {
+        page.Find("#barcode").Change(Station.Code + "01250");
+        page.Find("#mode-out").Change("OUT");
+        page.Find("#source").Change("Merkez");
+        page.Find("#target").Change("Müşteri A");
+    }
+
     [Fact]
     public void WrongKeyIsRefused()
     {
@@ -68,10 +76,7 @@ public class StokPageTests
         Assert.Contains("İşlem kaydedildi.", page.Markup);
         Assert.Equal(["3", "3750"], StockRow(page, "Merkez", "NCRN 10 GR"));
 
-        page.Find("#barcode").Change(Station.Code + "01250");
-        page.Find("#mode-out").Change("OUT");
-        page.Find("#source").Change("Merkez");
-        page.Find("#target").Change("Müşteri A");
+        FillOut(page);
         page.Find("#rack-1").Change("1");
         Submit(page);
         Assert.Equal(["2", "2500"], StockRow(page, "Merkez", "NCRN 10 GR"));
@@ -93,10 +98,7 @@ public class StokPageTests
         terminal.Configure(Station.Configuration(["Merkez"]));
         Login(page, terminal.Key);
 
-        page.Find("#barcode").Change(Station.Code + "01250");
-        page.Find("#mode-out").Change("OUT");
-        page.Find("#source").Change("Merkez");
-        page.Find("#target").Change("Müşteri A");
+        FillOut(page);
         page.Find("#device").Change("T1");
         Submit(page);
         Assert.Contains("Kaynak depoda yeterli koli veya kilogram yok.", page.Markup);
