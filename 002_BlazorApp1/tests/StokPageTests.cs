@@ -26,10 +26,15 @@ public class StokPageTests
         page.Find("#login-form button").Click();
     }
 
+    static AngleSharp.Dom.IElement Summary(IRenderedComponent<Stok> page, string warehouse)
+        => page.FindAll(".warehouse-summary").Single(d => d.QuerySelector("h3")!.TextContent == warehouse);
+
     static string[] StockRow(IRenderedComponent<Stok> page, string warehouse, string product)
-        => page.FindAll(".warehouse-summary").Single(d => d.QuerySelector("h3")!.TextContent == warehouse)
-            .QuerySelectorAll("tbody tr").Single(r => r.QuerySelector("th")!.TextContent == product)
+        => Summary(page, warehouse).QuerySelectorAll("tbody tr").Single(r => r.QuerySelector("th")!.TextContent == product)
             .QuerySelectorAll("td").Select(c => c.TextContent).ToArray();
+
+    static string[] Total(IRenderedComponent<Stok> page, string warehouse)
+        => Summary(page, warehouse).QuerySelectorAll("tfoot td").Select(c => c.TextContent).ToArray();
 
     static void Submit(IRenderedComponent<Stok> page) => page.Find("form").Submit();
 
@@ -76,13 +81,20 @@ public class StokPageTests
         Assert.Contains("İşlem kaydedildi.", page.Markup);
         Assert.Equal(["3", "3750"], StockRow(page, "Merkez", "NCRN 10 GR"));
 
+        page.Find("#barcode").Change(Station.Code + "01000");
+        page.Find("#target").Change("Şube; Arka");
+        page.Find("#rack-1").Change("1");
+        Submit(page);
+        Assert.Equal(["3", "3750"], Total(page, "Merkez"));
+        Assert.Equal(["1", "1000"], Total(page, "Şube; Arka"));
+
         FillOut(page);
         page.Find("#rack-1").Change("1");
         Submit(page);
         Assert.Equal(["2", "2500"], StockRow(page, "Merkez", "NCRN 10 GR"));
 
         var rows = page.FindAll("tbody tr.undoable-row");
-        Assert.Equal(2, rows.Count);
+        Assert.Equal(3, rows.Count);
         rows[0].QuerySelector("button")!.Click();
         page.FindAll("button").Single(b => b.TextContent == "Onayla").Click();
         Assert.Contains("İşlem geri alındı.", page.Markup);
