@@ -16,12 +16,13 @@ public sealed class Bridge : IAsyncDisposable
     public string PrinterFile => Path.Combine(Folder, "etiket.prn");
     public CloudStockService Cloud { get; }
     public LabelBridgeService Service { get; }
+    public TestScale Scale { get; } = new();
 
     public Bridge()
     {
         File.WriteAllText(Path.Combine(Folder, "cloud-connection.json"), """{"url":"https://central.test/api","key":"0123456789abcdef0123456789abcdef"}""");
         Cloud = new CloudStockService(Central, Folder);
-        Service = new LabelBridgeService(Cloud, new ScaleService(new TestScale()), Station.Terminal(Folder));
+        Service = new LabelBridgeService(Cloud, new ScaleService(Scale), Station.Terminal(Folder));
         Service.Configure(PrinterFile, "", 0);
     }
 
@@ -82,6 +83,16 @@ public class CentralLinkTests
 
         bridge.Central.Polls.Enqueue(new { tareCommand = new { id = Guid.NewGuid().ToString(), tare = 250 } });
         Bridge.Until(() => bridge.Service.CurrentSettings().Tare == 0.25);
+
+        // A tare applied after the scale's weight was invalidated gives it no current time.
+        long WeightAt() => JsonSerializer.SerializeToElement(bridge.Service.Snapshot("")).GetProperty("weightAt").GetInt64();
+        Bridge.Until(() => WeightAt() > 0);
+        bridge.Scale.Frame = "HATA";
+        Bridge.Until(() => WeightAt() == 0);
+        bridge.Scale.Frame = "";
+        Thread.Sleep(100);
+        bridge.Service.SetTare(0.3);
+        Assert.Equal(0, WeightAt());
     }
 
     [Fact]
@@ -98,6 +109,10 @@ public class CentralLinkTests
         var results = bridge.Central.Results.ToDictionary(r => r.GetProperty("id").GetString()!, r => r.GetProperty("status").GetString());
         Assert.Equal(("failed", "failed", "sent"), (results[badCheck], results[badGrams], results[good]));
         Assert.Contains("EAN kontrol rakamı veya net gram uyuşmuyor.", bridge.Central.Results.First().GetProperty("message").GetString());
+        // The numbers reserved for the two refused jobs are queued as failed, not lost.
+        bridge.Cloud.RequestReconnect();
+        Bridge.Until(() => bridge.Central.Bodies("production-batch").SelectMany(b => b.GetProperty("rows").EnumerateArray())
+            .Count(r => r.GetProperty("printStatus").GetString() == "failed") == 2);
         // With an EAN the label carries no Code 128 line.
         Assert.DoesNotContain("\nB", File.ReadAllText(bridge.PrinterFile, System.Text.Encoding.Latin1));
     }

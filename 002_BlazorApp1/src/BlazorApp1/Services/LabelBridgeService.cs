@@ -305,8 +305,14 @@ public sealed class LabelBridgeService : BackgroundService
         lock (gate)
         {
             settings.Tare = value; Save(); stableSince = Environment.TickCount64;
-            // Aynı teraziden son satırı yeniden uygula; ikinci okumaya gerek kalmaz.
-            if (lastRawLine != "") Weight(lastRawLine);
+            // Aynı teraziden son satırı yeniden uygula; ikinci okumaya gerek kalmaz. The line keeps
+            // its own time, so a scale that went quiet or was invalidated does not look current.
+            if (lastRawLine != "")
+            {
+                var (at, atMs) = (Interlocked.Read(ref weightAt), lastWeightMs);
+                Weight(lastRawLine);
+                Interlocked.Exchange(ref weightAt, at); lastWeightMs = atMs;
+            }
         }
     }
 
@@ -532,10 +538,11 @@ public sealed class LabelBridgeService : BackgroundService
             (!scale.IsConnected || DateTimeOffset.UtcNow.ToUnixTimeSeconds() - Interlocked.Read(ref weightAt) > 5
              || Math.Abs(grams - Volatile.Read(ref this.grams)) > 2))
             throw new IOException("Terazi ağırlığı değişti; koli için tekrar basın.");
-        // A job that carries a barcode reuses it. Otherwise a package is reserved through cloud.
+        // A job that carries a barcode reuses it. Otherwise a package is reserved through cloud and
+        // kept in prepared, so a refusal below still marks the reserved number failed.
         var package = job.TryGetProperty("barcode", out var sent) && !string.IsNullOrEmpty(sent.GetString())
             ? new CloudStockService.Package(id, sent.GetString()!, grams)
-            : await cloud.Reserve(payload.GetProperty("code").GetString()!, payload.GetProperty("product").GetString()!, grams, example, payload.GetProperty("warehouse").GetString()!, terminal, local ? id : null);
+            : prepared = await cloud.Reserve(payload.GetProperty("code").GetString()!, payload.GetProperty("product").GetString()!, grams, example, payload.GetProperty("warehouse").GetString()!, terminal, local ? id : null);
         // EAN-13 verilmezse CODE128 barkodu basılır.
         var printedBarcode = package;
         var printedEan = payload.TryGetProperty("printedEan", out var ean) ? ean.GetString() ?? "" : "";
