@@ -1,11 +1,11 @@
 /*
  * Holds the fixed default product list that seeds a new terminal state, and maps supplier ids or
  * label text onto those products. CodeFor normalizes an id and checks two fixed entries. It then
- * tries defaults from the longest id down and takes the first whose folded id or name relates to
- * the input in one of several ways. From the chosen id it builds a code: a fixed prefix plus a
- * number derived from the id's hash. KnownCodeFor runs an ordered series of regular expressions
- * over folded text and returns the first matching product id, so earlier patterns take precedence.
- * Fold maps Turkish letters to ASCII upper case for both.
+ * takes the default with that exact id, or tries defaults from the longest id down and takes the
+ * first whose folded id or name relates to the input in one of several ways. From the chosen id it
+ * builds a 13-digit code: a fixed prefix plus eight digits of a hash of the id. KnownCodeFor runs
+ * an ordered series of regular expressions over folded text and returns the first matching product
+ * id, so earlier patterns take precedence. Fold maps Turkish letters to ASCII upper case for both.
  */
 using System.Text.RegularExpressions;
 
@@ -137,11 +137,12 @@ public static partial class LabelProductCatalog
             ["RNSK5"] = "1311420000355"
         };
         if (explicitCodes.TryGetValue(normalized, out var explicitCode)) return explicitCode;
-        // Longer ids are tried first, so a specific id such as ghnhip-50 wins over ghnhip when
-        // both match.
+        // An input equal to an id takes that id. Otherwise longer ids are tried first, so a
+        // specific id such as ghnhip-50 wins over ghnhip when both match.
         string folded = Fold(normalized);
         var match = Defaults
-            .OrderByDescending(x => x.Id.Length)
+            .OrderByDescending(x => Fold(x.Id) == folded)
+            .ThenByDescending(x => x.Id.Length)
             .Where(x =>
             {
                 // Supplier and Miller labels use different surface forms for the same product:
@@ -166,9 +167,9 @@ public static partial class LabelProductCatalog
                     Production.MillerPdfLabelMapping.CandidateRnCodes(normalized).Any(candidateId.Contains) || millerPackMatch;
             })
             .FirstOrDefault();
-        // The id's string hash is masked to a non-negative value and formatted to at least five
-        // digits after the prefix.
-        return match is null ? "0000000000000" : $"{Prefix}{match.Id.GetHashCode(StringComparison.Ordinal) & int.MaxValue:00000}";
+        // A hash of the id's characters, the same in every run, gives eight digits after the
+        // prefix, so every code has 13 digits.
+        return match is null ? "0000000000000" : $"{Prefix}{match.Id.Aggregate(0L, (hash, c) => (hash * 31 + c) % 100000000):00000000}";
     }
 
     const string Prefix = "98765";
@@ -217,7 +218,7 @@ public static partial class LabelProductCatalog
         if (Regex.IsMatch(text, @"\bGHSCRNN\b") && Regex.IsMatch(text, @"\b15\s*GR\b")) return "ghscrnn-15";
         if (Regex.IsMatch(text, @"\bGHSCRNN\b") && Regex.IsMatch(text, @"\b25\s*GR\b")) return "ghscrnn-25";
         if (Regex.IsMatch(text, @"\bGHSCRN\b")) return "ghscrn";
-        if (Regex.IsMatch(text, @"\bGHSRFS\b|\bSOSLU\s+RFS\b|\bSOSLU\s+URFS\b|\bSOSLU\s+KÖFTE\b")) return "ghsrfs";
+        if (Regex.IsMatch(text, @"\bGHSRFS\b|\bSOSLU\s+RFS\b|\bSOSLU\s+URFS\b|\bSOSLU\s+KOFTE\b")) return "ghsrfs";
         if (Regex.IsMatch(text, @"\bGHORFS\b|\bORFS\b|\bORFSDM\b")) return "ghorfs";
         if (Regex.IsMatch(text, @"\bGHPRFS\b")) return "ghprfs";
         if (Regex.IsMatch(text, @"\bGHGMNFT\b|\bGHGMN\s*FTLT\b|\bFITILI\s+GIDA\s+MROZLO\s+NUGGER\b")) return "ghgmnft";
@@ -249,10 +250,10 @@ public static partial class LabelProductCatalog
         // assign a product.
         if (Regex.IsMatch(text, @"\bSUCUK\b|\bPASTIRMA\b|\bBUFALO\b|\bANG\s*PET\s*BIL\b|\bBYZ\s*ANG\s*ASADO\b")) return null;
         // Takes up to 12 characters after an optional FQ, REQ, LOT or CL marker and a 2A4, 28A4 or
-        // 100 group. candidatePack keeps only their ASCII letters and digits for the A-A test
-        // below.
+        // 100 group. candidatePack keeps only their ASCII letters, digits and hyphens for the A-A
+        // test below.
         var packageCode = Regex.Match(text, @"\b(?:FQ|REQ|LOT|CL)?\s*(?:2\s*A4|28A4|100)\s*(?:1|\d)?\s*(.{0,12})").Groups[1].Value;
-        string candidatePack = string.Concat(packageCode.Where(char.IsAsciiLetterOrDigit));
+        string candidatePack = string.Concat(packageCode.Where(c => char.IsAsciiLetterOrDigit(c) || c == '-'));
         // Any of these fragments, or an A-A in the text that passes the candidatePack test, maps
         // to ghcnccr.
         if (Regex.IsMatch(text, @"(^|\s)ORNG?F0|ORNGT|DONUS0\d*|T000|T000TL2A4|GZOF") || (Regex.IsMatch(text, @"A-A") && !Regex.IsMatch(candidatePack, @"A-A1$"))) return "ghcnccr";
