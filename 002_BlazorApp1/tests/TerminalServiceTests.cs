@@ -86,6 +86,11 @@ public class TerminalServiceTests
         Assert.Equal("ghpc-1", terminal.RegisterLabel("ghpc-1", "GHPC 1 GR", "0000000000001"));
         Assert.Throws<ArgumentException>(() => terminal.RegisterLabel("ghpc-1", "GHPC 1 GR", Station.Code));
         Assert.Equal("custom-3000000000001", terminal.RegisterLabel("", " Yeni Ürün ", "3000000000001"));
+        // Recoded, the product keeps its id; another product on its former code gets an id of its own.
+        var products = Station.Configuration(["Merkez"]).Products.Append(new("custom-3000000000001", "Yeni Ürün", "3000000000002")).ToList();
+        terminal.Configure(new(["Merkez"], products));
+        Assert.Equal("custom-3000000000001-2", terminal.RegisterLabel("", "Başka Ürün", "3000000000001"));
+        terminal.Configure(new(["Merkez"], [.. products, new("custom-3000000000001-2", "Başka Ürün", "3000000000001")]));
         terminal.Record(Station.Movement("IN", "", "Merkez") with { Barcode = "200000000000101250" });
         var stock = Stock(terminal, "Merkez");
         Assert.Equal((Station.Code, "NCRN 10 GR"), (stock.GetProperty("Code").GetString(), stock.GetProperty("Product").GetString()));

@@ -406,8 +406,11 @@ public sealed class TerminalService
         // When only the code matches, the label maps to that product whatever its name.
         if (existingByCode is not null) return existingByCode.Id;
         if (string.IsNullOrWhiteSpace(label.Name) || label.Name.Length > 100) throw new ArgumentException("Ürün adı boş veya çok uzun.");
-        // The id is built from the code, so code 123 gives custom-123; the name is trimmed.
-        var product = new Product($"custom-{label.Code}", label.Name.Trim(), label.Code); next.Products.Add(product); return product.Id;
+        // The id is built from the code, so code 123 gives custom-123, or custom-123-2 and so on
+        // when a product recoded since then still holds that id; the name is trimmed.
+        var productId = $"custom-{label.Code}";
+        for (var n = 2; next.Products.Any(p => p.Id == productId); n++) productId = $"custom-{label.Code}-{n}";
+        var product = new Product(productId, label.Name.Trim(), label.Code); next.Products.Add(product); return product.Id;
     }
 
     /// <summary>
