@@ -115,28 +115,34 @@ public sealed class CloudStockService : IDisposable
         client.DefaultRequestHeaders.UserAgent.ParseAdd("Cybevan-Connection/3.6");
         Directory.CreateDirectory(dir);
         instanceLock = new FileStream(Path.Combine(dir, "production-instance.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
-        var current = Path.Combine(root, "cloud-connection.json");
-        var currentValue = Read<Connection>(current);
-        var active = UsableConnection(currentValue) ? currentValue : Read<Connection>(Path.Combine(root, "merkez-baglantisi.json"));
-        // When neither file is usable, the first one that exists is kept, so Enabled is false and
-        // the service still starts. With neither file a blank Connection is used.
-        connection = UsableConnection(active) ? active! : currentValue ?? active ?? new();
-        var bridge = Read<JsonElement>(Path.Combine(root, "label-bridge.json"));
-        var identity = Read<JsonElement>(Path.Combine(dir, "production-device.json"));
-        // The device id comes from production-device.json, else from the Id field of
-        // label-bridge.json, else from a new GUID, and it is written back at once so it stays the
-        // same on later starts.
-        device = identity.ValueKind == JsonValueKind.Object ? identity.GetProperty("device").GetString()! : bridge.ValueKind == JsonValueKind.Object && bridge.TryGetProperty("Id", out var id) ? id.GetString()! : Guid.NewGuid().ToString();
-        Write(Path.Combine(dir, "production-device.json"), new { device });
-        pools = Read<Dictionary<string, Pool>>(Path.Combine(dir, "number-pools.json")) ?? [];
-        cache = Read<JsonElement>(Path.Combine(dir, "production-cache.json"));
-        var idFile = Path.Combine(dir, "print-ids.txt");
-        if (File.Exists(idFile)) foreach (var line in File.ReadLines(idFile)) printIds.Add(line);
-        foreach (var p in Pending()) pendingIds.Add(p.Id);
-        var loadedPending = Pending();
-        // A row still marked printing means the process stopped between Prepare and Mark. It
-        // becomes uncertain so that Sync sends it instead of holding it back for good.
-        if (loadedPending.Any(p => p.PrintStatus == "printing")) Save(loadedPending.Select(p => p.PrintStatus == "printing" ? p with { PrintStatus = "uncertain" } : p).ToList());
+        // A store that fails to load releases the lock and the client before the error goes on, so
+        // a later attempt in the same process can open the folder.
+        try
+        {
+            var current = Path.Combine(root, "cloud-connection.json");
+            var currentValue = Read<Connection>(current);
+            var active = UsableConnection(currentValue) ? currentValue : Read<Connection>(Path.Combine(root, "merkez-baglantisi.json"));
+            // When neither file is usable, the first one that exists is kept, so Enabled is false and
+            // the service still starts. With neither file a blank Connection is used.
+            connection = UsableConnection(active) ? active! : currentValue ?? active ?? new();
+            var bridge = Read<JsonElement>(Path.Combine(root, "label-bridge.json"));
+            var identity = Read<JsonElement>(Path.Combine(dir, "production-device.json"));
+            // The device id comes from production-device.json, else from the Id field of
+            // label-bridge.json, else from a new GUID, and it is written back at once so it stays the
+            // same on later starts.
+            device = identity.ValueKind == JsonValueKind.Object ? identity.GetProperty("device").GetString()! : bridge.ValueKind == JsonValueKind.Object && bridge.TryGetProperty("Id", out var id) ? id.GetString()! : Guid.NewGuid().ToString();
+            Write(Path.Combine(dir, "production-device.json"), new { device });
+            pools = Read<Dictionary<string, Pool>>(Path.Combine(dir, "number-pools.json")) ?? [];
+            cache = Read<JsonElement>(Path.Combine(dir, "production-cache.json"));
+            var idFile = Path.Combine(dir, "print-ids.txt");
+            if (File.Exists(idFile)) foreach (var line in File.ReadLines(idFile)) printIds.Add(line);
+            foreach (var p in Pending()) pendingIds.Add(p.Id);
+            var loadedPending = Pending();
+            // A row still marked printing means the process stopped between Prepare and Mark. It
+            // becomes uncertain so that Sync sends it instead of holding it back for good.
+            if (loadedPending.Any(p => p.PrintStatus == "printing")) Save(loadedPending.Select(p => p.PrintStatus == "printing" ? p with { PrintStatus = "uncertain" } : p).ToList());
+        }
+        catch { instanceLock.Dispose(); client.Dispose(); throw; }
     }
     /// <summary>
     /// A missing file gives default, which is null or an undefined JsonElement. A file that fails

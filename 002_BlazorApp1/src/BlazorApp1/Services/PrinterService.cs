@@ -1,7 +1,7 @@
 /*
  * Builds printer command text that places the product name, the weight with a KG suffix and a
- * barcode at offsets from x and y, then writes it to a fixed file path; failures are only logged
- * to the console.
+ * barcode at offsets from x and y, with a dot in any fraction whatever the culture, then writes
+ * it to a fixed file path; a failure is logged to the console and passed on to the caller.
  */
 namespace BlazorApp1.Services
 {
@@ -10,13 +10,13 @@ namespace BlazorApp1.Services
         public void EtiketYazdir(string urun, string kilo, string barkod, string parti, double x, double y) { try
             {
                 string zpl = "N\n";
-                zpl += $"A{x},{y},0,4,1,1,N,\"{urun}\"\n";
-                zpl += $"A{x},{y + 50},0,3,1,1,N,\"{kilo} KG\"\n";
-                zpl += $"B{x},{y + 120},0,1,2,2,100,B,\"{barkod}\"\n";
+                zpl += FormattableString.Invariant($"A{x},{y},0,4,1,1,N,\"{urun}\"\n");
+                zpl += FormattableString.Invariant($"A{x},{y + 50},0,3,1,1,N,\"{kilo} KG\"\n");
+                zpl += FormattableString.Invariant($"B{x},{y + 120},0,1,2,2,100,B,\"{barkod}\"\n");
                 zpl += "P1\n";
                 File.WriteAllText(@"C:\temp\etiket.txt", zpl);
             }
-            catch (Exception ex) { Console.WriteLine("Yazıcı hatası: " + ex.Message); }
+            catch (Exception ex) { Console.WriteLine("Yazıcı hatası: " + ex.Message); throw; }
         }
     }
 }
