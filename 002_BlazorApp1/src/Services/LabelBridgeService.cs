@@ -10,13 +10,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Buffers;
 using System.Text;
-using System.Data;
 using System.IO;
-using System.IO.Ports;
 using System.Text.Json;
-using System.Text.Json.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Hosting;
@@ -348,7 +344,7 @@ public sealed class LabelBridgeService : BackgroundService
                     // Results are snapshotted under gate. Only these ids are removed after the
                     // call succeeds.
                     lock (gate) pending = Results();
-                    var rs = await cloud.LabelCall("printer-poll", new
+                    var reply = await cloud.LabelCall("printer-poll", new
                     {
                         device = cloud.DeviceId,
                         name = Environment.MachineName,
@@ -363,7 +359,7 @@ public sealed class LabelBridgeService : BackgroundService
                     Interlocked.Exchange(ref lastPollAt, DateTimeOffset.UtcNow.ToUnixTimeSeconds());
                     pollError = "";
                     // İşlenmiş tara komutu kimliği bir daha uygulanmaz.
-                    if (rs.TryGetProperty("tareCommand", out var tareCommand) && tareCommand.ValueKind == JsonValueKind.Object)
+                    if (reply.TryGetProperty("tareCommand", out var tareCommand) && tareCommand.ValueKind == JsonValueKind.Object)
                     {
                         lock (gate)
                         {
@@ -386,7 +382,7 @@ public sealed class LabelBridgeService : BackgroundService
                         var sent = pending.Select(r => r.GetProperty("id").GetString()).ToHashSet();
                         SaveResults(Results().Where(r => !sent.Contains(r.GetProperty("id").GetString())).ToList());
                     }
-                    if (rs.TryGetProperty("job", out var job) && job.ValueKind == JsonValueKind.Object)
+                    if (reply.TryGetProperty("job", out var job) && job.ValueKind == JsonValueKind.Object)
                         await PrintRemote(job);
                     // Sends the printed packages when due; Sync keeps its own error and backoff.
                     try { await cloud.Sync(); } catch (Exception) { }
@@ -474,7 +470,7 @@ public sealed class LabelBridgeService : BackgroundService
     public async Task PrintRemote(JsonElement job)
     {
         await localPrintGate.WaitAsync();
-        try { await _printRemoteLocked(job); }
+        try { await PrintRemoteLocked(job); }
         finally { localPrintGate.Release(); }
     }
 
@@ -482,7 +478,7 @@ public sealed class LabelBridgeService : BackgroundService
     /// Skips printing if a result with this id is already recorded, so a job sent again by the
     /// server does not print twice.
     /// </summary>
-    async Task _printRemoteLocked(JsonElement job)
+    async Task PrintRemoteLocked(JsonElement job)
     {
         var id = job.GetProperty("id").GetString()!;
         // Sonucu kayıtlı olan aynı id yeni fiziksel çıktı üretmez.
@@ -527,14 +523,14 @@ public sealed class LabelBridgeService : BackgroundService
         var q = payload.GetProperty("q").GetInt32();
         var gap = payload.GetProperty("gap").GetInt32();
         var offset = payload.GetProperty("offset").GetInt32();
-        var bx = payload.GetProperty("barcodeX").GetInt32();
-        var by = payload.GetProperty("barcodeY").GetInt32();
-        if (q < 100 || q > 2000 || gap < 0 || gap > 200 || offset < -100 || offset > 100 || bx < 0 || bx > 2000 || by < 0 || by > 2000)
+        var barcodeX = payload.GetProperty("barcodeX").GetInt32();
+        var barcodeY = payload.GetProperty("barcodeY").GetInt32();
+        if (q < 100 || q > 2000 || gap < 0 || gap > 200 || offset < -100 || offset > 100 || barcodeX < 0 || barcodeX > 2000 || barcodeY < 0 || barcodeY > 2000)
             throw new IOException("Etiket ölçülerini kontrol edin.");
         var example = payload.GetProperty("example").GetBoolean();
         // Automatic real labels need a connected scale, a frame less than 5 s old, and payload
         // grams within 2 g of the current net weight.
-        if (!example && (!payload.TryGetProperty("manual", out var auto) || !auto.GetBoolean()) &&
+        if (!example && (!payload.TryGetProperty("manual", out var weightManual) || !weightManual.GetBoolean()) &&
             (!scale.IsConnected || DateTimeOffset.UtcNow.ToUnixTimeSeconds() - Interlocked.Read(ref weightAt) > 5
              || Math.Abs(grams - Volatile.Read(ref this.grams)) > 2))
             throw new IOException("Terazi ağırlığı değişti; koli için tekrar basın.");
@@ -544,38 +540,36 @@ public sealed class LabelBridgeService : BackgroundService
             ? new CloudStockService.Package(id, sent.GetString()!, grams)
             : prepared = await cloud.Reserve(payload.GetProperty("code").GetString()!, payload.GetProperty("product").GetString()!, grams, example, payload.GetProperty("warehouse").GetString()!, terminal, local ? id : null);
         // EAN-13 verilmezse CODE128 barkodu basılır.
-        var printedBarcode = package;
         var printedEan = payload.TryGetProperty("printedEan", out var ean) ? ean.GetString() ?? "" : "";
         if (printedEan != "")
         {
-            var e = printedEan;
             // Thirteen digits starting with 28. Digits at even positions weigh 1 and odd positions
             // weigh 3. For example, a sum of 87 gives check (10 − 7) % 10 = 3. Digits 8–12 must
             // equal grams, so 1250 g needs 01250.
-            if (e.Length != 13 || !e.StartsWith("28") || e.Any(ch => ch < '0' || ch > '9')) throw new IOException("EAN-13 geçersiz.");
+            if (printedEan.Length != 13 || !printedEan.StartsWith("28") || printedEan.Any(ch => ch < '0' || ch > '9')) throw new IOException("EAN-13 geçersiz.");
             int sum = 0;
-            for (int idx = 0; idx < 12; idx++) sum += (e[idx] - '0') * ((idx % 2 == 0) ? 1 : 3);
+            for (int idx = 0; idx < 12; idx++) sum += (printedEan[idx] - '0') * ((idx % 2 == 0) ? 1 : 3);
             int check = (10 - sum % 10) % 10;
-            if (check != e[12] - '0' || int.Parse(e.Substring(7, 5)) != grams)
+            if (check != printedEan[12] - '0' || int.Parse(printedEan.Substring(7, 5)) != grams)
                 throw new IOException("EAN kontrol rakamı veya net gram uyuşmuyor.");
-            printedBarcode = printedBarcode with { PrintedEan = printedEan };
+            package = package with { PrintedEan = printedEan };
         }
-        barcode = printedBarcode.Barcode;
-        using var outXl = new MemoryStream();
+        barcode = package.Barcode;
+        using var commands = new MemoryStream();
         // Command header with label length q and gap. The graphic is placed at offset with
         // widthBytes and height, then the raw bitmap bytes follow and a newline ends them.
-        outXl.Write(Encoding.ASCII.GetBytes($"N\nZB\nI8,E,001\nQ{q},{gap}\nGW{offset},0,{width},{height},"));
-        outXl.Write(bitmap);
-        outXl.WriteByte(10);
+        commands.Write(Encoding.ASCII.GetBytes($"N\nZB\nI8,E,001\nQ{q},{gap}\nGW{offset},0,{width},{height},"));
+        commands.Write(bitmap);
+        commands.WriteByte(10);
         if (printedEan == "")
         {
             // Only printable ASCII is allowed. Backslashes and quotes are escaped before the
             // barcode is placed at barcodeX + offset, barcodeY.
             if (barcode.Any(ch => ch < ' ' || ch > '~')) throw new IOException("Barkod geçersiz.");
             var barcodeData = barcode.Replace("\\", "\\\\").Replace("\"", "\\\"");
-            outXl.Write(Encoding.ASCII.GetBytes($"B{bx + offset},{by},0,1,2,2,70,B,\"{barcodeData}\"\n"));
+            commands.Write(Encoding.ASCII.GetBytes($"B{barcodeX + offset},{barcodeY},0,1,2,2,70,B,\"{barcodeData}\"\n"));
         }
-        outXl.Write(Encoding.ASCII.GetBytes("P1\n"));
+        commands.Write(Encoding.ASCII.GetBytes("P1\n"));
         string printer;
         lock (gate) printer = settings.Printer;
         // Gönderimden önce mandal kurulur; gönderim başarısız olsa da aynı yüke
@@ -584,20 +578,20 @@ public sealed class LabelBridgeService : BackgroundService
         {
             // Automatic prints always set the latch. Manual prints set it only when a live weight
             // of at least 50 g is on the scale.
-            if (!payload.TryGetProperty("manual", out var inv) || !inv.GetBoolean() || scale.IsConnected && Interlocked.Read(ref weightAt)>0 && grams>=50) SetLatch(true);
+            if (!payload.TryGetProperty("manual", out var latchManual) || !latchManual.GetBoolean() || scale.IsConnected && Interlocked.Read(ref weightAt)>0 && grams>=50) SetLatch(true);
         }
-        prepared = printedBarcode;
+        prepared = package;
         // Prepare runs before the printer write, so the catch block can mark this package failed
         // or uncertain.
-        cloud.Prepare(printedBarcode);
+        cloud.Prepare(package);
         using (var fs = new FileStream(printer, FileMode.Create, FileAccess.Write))
         {
             // Veri gönderilmeye başlandıysa hata belirsiz sayılır.
             sending = true;
-            fs.Write(outXl.ToArray());
+            fs.Write(commands.ToArray());
             fs.Flush();
         }
-        cloud.Printed(printedBarcode);
+        cloud.Printed(package);
         status = "sent"; message = "Etiket yazıcıya gönderildi; stok toplu gönderim bekliyor.";
         }
         catch (Exception ex) { if (prepared is not null) cloud.Mark(prepared, sending ? "uncertain":"failed"); status = sending ? "uncertain" : "failed"; message = sending ? "Baskı sonucu belirsiz. Fiziksel etiketi kontrol edin; otomatik tekrar yapılmaz." : ex.Message; }
@@ -632,8 +626,3 @@ public sealed class LabelBridgeService : BackgroundService
         scale.OnWeightReceived -= Weight; scale.OnWeightUnavailable -= InvalidateWeight; base.Dispose();
     }
 }
-/// <summary>
-/// Fixed catalog of product ids with their display names.
-/// </summary>
-public static partial class LabelProductCatalog{
-public static IReadOnlyList<LabelProduct> LabelProducts{get;}=new[]{new LabelProduct("tavuk","Tavuk"),new LabelProduct("iri-tavuk","İri Tavuk"),new LabelProduct("posetli","Poşetli"),new LabelProduct("kolili","Kolili"),new LabelProduct("kasali","Kasalı"),new LabelProduct("but","But"),new LabelProduct("gogus","Göğüs"),new LabelProduct("kanat","Kanat"),new LabelProduct("ciger","Ciğer"),new LabelProduct("taslik","Taşlık")};}

@@ -6,13 +6,14 @@
  * builds a 13-digit code: a fixed prefix plus eight digits of a hash of the id. KnownCodeFor runs
  * an ordered series of regular expressions over folded text and returns the first matching product
  * id, so earlier patterns take precedence. Fold maps Turkish letters to ASCII upper case for both.
+ * LabelProducts is the shorter list the label workshop page offers for choosing a product.
  */
 using System.Text.RegularExpressions;
 
 namespace BlazorApp1.Services;
 
 /// <summary>Product catalogue used by the supplier's paginated label template.</summary>
-public static partial class LabelProductCatalog
+public static class LabelProductCatalog
 {
     /// <summary>
     /// Only an id and a display name; codes are assigned later in the terminal state.
@@ -121,6 +122,23 @@ public static partial class LabelProductCatalog
     ];
 
     /// <summary>
+    /// Fixed catalog of product ids with their display names.
+    /// </summary>
+    public static IReadOnlyList<LabelProduct> LabelProducts { get; } = new[]
+    {
+        new LabelProduct("tavuk", "Tavuk"),
+        new LabelProduct("iri-tavuk", "İri Tavuk"),
+        new LabelProduct("posetli", "Poşetli"),
+        new LabelProduct("kolili", "Kolili"),
+        new LabelProduct("kasali", "Kasalı"),
+        new LabelProduct("but", "But"),
+        new LabelProduct("gogus", "Göğüs"),
+        new LabelProduct("kanat", "Kanat"),
+        new LabelProduct("ciger", "Ciğer"),
+        new LabelProduct("taslik", "Taşlık")
+    };
+
+    /// <summary>
     /// Maps a supplier product identifier to the fixed code required by this warehouse system.
     /// Miller ids such as RN10KZ are matched by their numeric part as well as by suffix.
     /// </summary>
@@ -152,8 +170,8 @@ public static partial class LabelProductCatalog
                 // An input ending in KZ also matches when it starts with the first word of a
                 // product's name. For example, NCRN10KZ starts with NCRN from "NCRN 10 GR".
                 bool millerPackMatch = normalized.EndsWith("KZ", StringComparison.Ordinal)
-                    && x.Name.Split(' ').FirstOrDefault() is { Length: > 1 } size
-                    && normalized.StartsWith(size.ToUpperInvariant(), StringComparison.Ordinal);
+                    && x.Name.Split(' ').FirstOrDefault() is { Length: > 1 } firstWord
+                    && normalized.StartsWith(firstWord.ToUpperInvariant(), StringComparison.Ordinal);
                 // Any one test is enough: exact equality with the folded id or name, containment
                 // in either direction for the id and the name, an input ending with the id, a code
                 // from CandidateRnCodes found inside the id, or the pack match. Because
