@@ -2,7 +2,6 @@ using BlazorApp1.Services;
 using Microsoft.AspNetCore.Components;
 using Microsoft.JSInterop;
 using System.Text.Json;
-using System.IO.Ports;
 
 namespace BlazorApp1.Components.Pages;
 
@@ -101,7 +100,7 @@ public partial class Home : ComponentBase, IDisposable
     {
         WeightHandler = v => _ = InvokeAsync(async () =>
         {
-            if (!Hazir || OrnekTartim || !BlazorApp1.Services.BarcodeService.TryReadKilograms(v, out var ham)) return;
+            if (!Hazir || OrnekTartim || !BarcodeService.TryReadKilograms(v, out var ham)) return;
             HamAgirlik = (double)ham;
             var net = Math.Max(0, HamAgirlik - KayitliDara);
             CanliAgirlik = net.ToString("F3", System.Globalization.CultureInfo.InvariantCulture);
@@ -146,12 +145,12 @@ public partial class Home : ComponentBase, IDisposable
 
     private async Task AyarKaydet()
     {
-        await JS.InvokeVoidAsync("localStorage.setItem", "gulperi_baglanti", System.Text.Json.JsonSerializer.Serialize(new[] { SeciliPort, YaziciYolu }));
+        await JS.InvokeVoidAsync("localStorage.setItem", "gulperi_baglanti", JsonSerializer.Serialize(new[] { SeciliPort, YaziciYolu }));
         EtiketBaglanti.Configure(YaziciYolu, SeciliPort, KayitliDara);
         Bildirim = "Bağlantı ayarları kaydedildi.";
     }
 
-    private async Task GecmisAktar() => await JS.InvokeVoidAsync("downloadProductionCsv", System.Text.Json.JsonSerializer.Serialize(Gecmis));
+    private async Task GecmisAktar() => await JS.InvokeVoidAsync("downloadProductionCsv", JsonSerializer.Serialize(Gecmis));
 
     private void ToggleMenu(int id) { ActiveMenu = (ActiveMenu == id) ? 0 : id; }
 
@@ -176,7 +175,7 @@ public partial class Home : ComponentBase, IDisposable
         {
         var id = e.Value?.ToString() ?? "";
         if (id == "") { SeciliUrunId = ""; return; }
-        var product = BlazorApp1.Services.LabelProductCatalog.LabelProducts.First(x => x.Id == id);
+        var product = LabelProductCatalog.LabelProducts.First(x => x.Id == id);
         await ListeYenile();
         var mevcut = KayitliSablonlar.FirstOrDefault(x => x.UrunId == id);
         if (mevcut is not null)
@@ -221,7 +220,7 @@ public partial class Home : ComponentBase, IDisposable
                 Ofset = SagSolKaydirma,
                 G = EtiketGenislik,
                 Y = EtiketYukseklik,
-                Konumlar = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, PosModel>>(mevcutKonumlar),
+                Konumlar = JsonSerializer.Deserialize<Dictionary<string, PosModel>>(mevcutKonumlar),
                 Boyutlar = new Dictionary<string, string>(YaziBoyutlari),
                 LogoPiksel = LogoPiksel,
                 FirmaAktif = FirmaAktif,
@@ -236,14 +235,14 @@ public partial class Home : ComponentBase, IDisposable
             };
 
             var mevcutJson = await JS.InvokeAsync<string>("localStorage.getItem", "gulperi_sablonlar");
-            var liste = string.IsNullOrEmpty(mevcutJson) ? new List<SablonVerisi>() : System.Text.Json.JsonSerializer.Deserialize<List<SablonVerisi>>(mevcutJson);
+            var liste = string.IsNullOrEmpty(mevcutJson) ? new List<SablonVerisi>() : JsonSerializer.Deserialize<List<SablonVerisi>>(mevcutJson);
 
             liste.RemoveAll(x => x.SablonAdi == yeni.SablonAdi);
             if (!string.IsNullOrEmpty(yeni.UrunId))
                 foreach (var eski in liste.Where(x => x.UrunId == yeni.UrunId)) eski.UrunId = null;
             liste.Add(yeni);
 
-            await JS.InvokeVoidAsync("localStorage.setItem", "gulperi_sablonlar", System.Text.Json.JsonSerializer.Serialize(liste));
+            await JS.InvokeVoidAsync("localStorage.setItem", "gulperi_sablonlar", JsonSerializer.Serialize(liste));
             await JS.InvokeVoidAsync("localStorage.setItem", "gulperi_secili_sablon", yeni.SablonAdi);
             await ListeYenile();
             Bildirim = "Şablon kaydedildi.";
@@ -261,7 +260,7 @@ public partial class Home : ComponentBase, IDisposable
     {
         var json = await JS.InvokeAsync<string>("localStorage.getItem", "gulperi_sablonlar");
         if (string.IsNullOrEmpty(json)) return;
-        var sablonlar = System.Text.Json.JsonSerializer.Deserialize<List<SablonVerisi>>(json);
+        var sablonlar = JsonSerializer.Deserialize<List<SablonVerisi>>(json);
         var bulunan = sablonlar?.FirstOrDefault(x => x.SablonAdi == ad);
 
         if (bulunan != null)
@@ -280,11 +279,6 @@ public partial class Home : ComponentBase, IDisposable
             FirmaAktif = bulunan.FirmaAktif; FirmaAdi = bulunan.FirmaAdi ?? FirmaAdi; FirmaAdres = bulunan.FirmaAdres ?? FirmaAdres; FirmaIl = bulunan.FirmaIl ?? FirmaIl; FirmaBoyutu = Math.Clamp(bulunan.FirmaBoyutu, 1, 6); FirmaSatirGenisligi = bulunan.FirmaSatirGenisligi; FirmaTop = bulunan.FirmaTop; FirmaAlanGenisligi = bulunan.FirmaAlanGenisligi;
             StateHasChanged();
             BekleyenKonumlar = bulunan.Konumlar;
-            if(bulunan.Konumlar != null)
-            {
-                var konumJson = System.Text.Json.JsonSerializer.Serialize(bulunan.Konumlar);
-                BekleyenKonumlar = bulunan.Konumlar;
-            }
             StateHasChanged();
         }
     }
@@ -318,63 +312,63 @@ public partial class Home : ComponentBase, IDisposable
                 baskiBarkodu = koli.Barcode;
                 SonKoliBarkodu = koli.Barcode;
             }
-        string p = await JS.InvokeAsync<string>("getPositions");
-        Dictionary<string, PosModel> r = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, PosModel>>(p);
+        string konumJson = await JS.InvokeAsync<string>("getPositions");
+        Dictionary<string, PosModel> konumlar = JsonSerializer.Deserialize<Dictionary<string, PosModel>>(konumJson);
       
-        string s = "N\n" + "ZB\n" + "I8,E,001\n"; 
-        s += $"Q{EtiketUzunlugu},{GapBoyu}\n"; 
+        string komut = "N\n" + "ZB\n" + "I8,E,001\n"; 
+        komut += $"Q{EtiketUzunlugu},{GapBoyu}\n"; 
         int ofs = SagSolKaydirma;
        
-            if (r.ContainsKey("item-title"))
+            if (konumlar.ContainsKey("item-title"))
             {
-                var pos = r["item-title"];
-                s += $"A{pos.left + ofs},{pos.top},0,{YaziBoyutlari["UrunAdi"]},1,2,N,\"{UrunAdi.ToUpper()}\"\n";
+                var pos = konumlar["item-title"];
+                komut += $"A{pos.left + ofs},{pos.top},0,{YaziBoyutlari["UrunAdi"]},1,2,N,\"{UrunAdi.ToUpper()}\"\n";
             }
 
-            if (!CloudStok.Enabled && r.ContainsKey("item-weight"))
+            if (!CloudStok.Enabled && konumlar.ContainsKey("item-weight"))
             {
-                var pos = r["item-weight"];
-                s += $"A{pos.left + ofs},{pos.top},0,{YaziBoyutlari["Agirlik"]},2,2,N,\"{baskiAgirligi} KG\"\n";
+                var pos = konumlar["item-weight"];
+                komut += $"A{pos.left + ofs},{pos.top},0,{YaziBoyutlari["Agirlik"]},2,2,N,\"{baskiAgirligi} KG\"\n";
             }
 
-            if (r.ContainsKey("item-urt")) s += $"A{r["item-urt"].left + ofs},{r["item-urt"].top},0,{YaziBoyutlari["Uretim"]},1,1,N,\"{UretimMetni}\"\n";
-            if (r.ContainsKey("item-stt")) s += $"A{r["item-stt"].left + ofs},{r["item-stt"].top},0,{YaziBoyutlari["STT"]},1,1,N,\"{STTMetni}\"\n";
-            if (r.ContainsKey("item-parti")) s += $"A{r["item-parti"].left + ofs},{r["item-parti"].top},0,{YaziBoyutlari["Parti"]},1,1,N,\"{PartiNo}\"\n";
+            if (konumlar.ContainsKey("item-urt")) komut += $"A{konumlar["item-urt"].left + ofs},{konumlar["item-urt"].top},0,{YaziBoyutlari["Uretim"]},1,1,N,\"{UretimMetni}\"\n";
+            if (konumlar.ContainsKey("item-stt")) komut += $"A{konumlar["item-stt"].left + ofs},{konumlar["item-stt"].top},0,{YaziBoyutlari["STT"]},1,1,N,\"{STTMetni}\"\n";
+            if (konumlar.ContainsKey("item-parti")) komut += $"A{konumlar["item-parti"].left + ofs},{konumlar["item-parti"].top},0,{YaziBoyutlari["Parti"]},1,1,N,\"{PartiNo}\"\n";
 
-            if (r.ContainsKey("item-barcode1"))
+            if (konumlar.ContainsKey("item-barcode1"))
             {
-                var pos = r["item-barcode1"];
-                s += $"B{pos.left + ofs},{pos.top},0,1,2,2,70,B,\"{baskiBarkodu}\"\n";
+                var pos = konumlar["item-barcode1"];
+                komut += $"B{pos.left + ofs},{pos.top},0,1,2,2,70,B,\"{baskiBarkodu}\"\n";
             }
-            if (IkinciBarkodOlsun && r.ContainsKey("item-barcode2"))
+            if (IkinciBarkodOlsun && konumlar.ContainsKey("item-barcode2"))
             {
-                var pos = r["item-barcode2"];
-                s += $"B{pos.left + ofs},{pos.top},0,1,2,2,70,B,\"{Barkod2}\"\n";
+                var pos = konumlar["item-barcode2"];
+                komut += $"B{pos.left + ofs},{pos.top},0,1,2,2,70,B,\"{Barkod2}\"\n";
             }
 
             // Logo ile firma yazısı önizlemede olduğu gibi siyah-beyaz görüntü olarak basılır;
             // böylece Argox değişken yazı tiplerini desteklemese bile seçilen boyut korunur.
             System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
             using var printData = new MemoryStream();
-            printData.Write(System.Text.Encoding.GetEncoding(1254).GetBytes(s));
-            if (r.ContainsKey("item-logo"))
+            printData.Write(System.Text.Encoding.GetEncoding(1254).GetBytes(komut));
+            if (konumlar.ContainsKey("item-logo"))
             {
-                var agu = await JS.InvokeAsync<FirmaRaster>("companyPrintRaster", "item-logo");
-                var agv = Convert.FromBase64String(agu.Data);
-                if (agv.Length != agu.WidthBytes * agu.Height) throw new IOException("Logo görüntüsü geçersiz.");
-                printData.Write(System.Text.Encoding.ASCII.GetBytes($"GW{agu.Left + ofs},{agu.Top},{agu.WidthBytes},{agu.Height},"));
-                printData.Write(agv); printData.WriteByte(10);
+                var logo = await JS.InvokeAsync<FirmaRaster>("companyPrintRaster", "item-logo");
+                var logoVerisi = Convert.FromBase64String(logo.Data);
+                if (logoVerisi.Length != logo.WidthBytes * logo.Height) throw new IOException("Logo görüntüsü geçersiz.");
+                printData.Write(System.Text.Encoding.ASCII.GetBytes($"GW{logo.Left + ofs},{logo.Top},{logo.WidthBytes},{logo.Height},"));
+                printData.Write(logoVerisi); printData.WriteByte(10);
             }
             if (FirmaAktif)
             {
-                var aha = await JS.InvokeAsync<FirmaRaster>("companyPrintRaster");
-                var ahb = Convert.FromBase64String(aha.Data);
-                if (aha.WidthBytes < 1 || aha.WidthBytes > 250 || aha.Height < 1 || aha.Height > 2000 || ahb.Length != aha.WidthBytes * aha.Height) throw new IOException("Firma yazı görüntüsü geçersiz.");
-                printData.Write(System.Text.Encoding.ASCII.GetBytes($"GW{aha.Left + ofs},{aha.Top},{aha.WidthBytes},{aha.Height},"));
-                printData.Write(ahb); printData.WriteByte(10);
+                var firma = await JS.InvokeAsync<FirmaRaster>("companyPrintRaster");
+                var firmaVerisi = Convert.FromBase64String(firma.Data);
+                if (firma.WidthBytes < 1 || firma.WidthBytes > 250 || firma.Height < 1 || firma.Height > 2000 || firmaVerisi.Length != firma.WidthBytes * firma.Height) throw new IOException("Firma yazı görüntüsü geçersiz.");
+                printData.Write(System.Text.Encoding.ASCII.GetBytes($"GW{firma.Left + ofs},{firma.Top},{firma.WidthBytes},{firma.Height},"));
+                printData.Write(firmaVerisi); printData.WriteByte(10);
             }
             printData.Write(System.Text.Encoding.ASCII.GetBytes("P1\n"));
-            using (var ahf = new FileStream(YaziciYolu, FileMode.Create, FileAccess.Write)) ahf.Write(printData.ToArray());
+            using (var yazici = new FileStream(YaziciYolu, FileMode.Create, FileAccess.Write)) yazici.Write(printData.ToArray());
 
             string cloudNotice = "";
             if (koli != null) { CloudStok.Printed(koli); try { await CloudStok.Sync(); cloudNotice = " Koli merkez stoğa kaydedildi."; } catch (Exception) { cloudNotice = " Koli merkez kaydı bağlantı bekliyor; otomatik yeniden gönderilecek."; } }
@@ -384,7 +378,7 @@ public partial class Home : ComponentBase, IDisposable
             Gecmis.Add(new BaskiKaydi { Zaman = DateTimeOffset.Now, Urun = UrunAdi, Parti = PartiNo, Agirlik = baskiAgirligi, Barkod = baskiBarkodu });
             Gecmis = Gecmis.TakeLast(1000).ToList();
             Bildirim = "Etiket yazıcıya gönderildi." + cloudNotice;
-            await JS.InvokeVoidAsync("localStorage.setItem", "gulperi_gecmis", System.Text.Json.JsonSerializer.Serialize(Gecmis));
+            await JS.InvokeVoidAsync("localStorage.setItem", "gulperi_gecmis", JsonSerializer.Serialize(Gecmis));
             await JS.InvokeVoidAsync("localStorage.setItem", "gulperi_sayac_tarih", DateTime.Now.ToString("yyyy-MM-dd"));
             await JS.InvokeVoidAsync("localStorage.setItem", "gunlukStok", GunlukSayac.ToString());
             
@@ -434,14 +428,14 @@ public partial class Home : ComponentBase, IDisposable
     private async Task ListeYenile()
     {
         var json = await JS.InvokeAsync<string>("localStorage.getItem", "gulperi_sablonlar");
-        if (!string.IsNullOrEmpty(json)) KayitliSablonlar = System.Text.Json.JsonSerializer.Deserialize<List<SablonVerisi>>(json);
+        if (!string.IsNullOrEmpty(json)) KayitliSablonlar = JsonSerializer.Deserialize<List<SablonVerisi>>(json);
         StateHasChanged();
     }
 
     private async Task SablonSil(string ad)
     {
         KayitliSablonlar.RemoveAll(x => x.SablonAdi == ad);
-        await JS.InvokeVoidAsync("localStorage.setItem", "gulperi_sablonlar", System.Text.Json.JsonSerializer.Serialize(KayitliSablonlar));
+        await JS.InvokeVoidAsync("localStorage.setItem", "gulperi_sablonlar", JsonSerializer.Serialize(KayitliSablonlar));
     }
 
     // Sayfa her yenilendiğinde konumlar en son kaydedildiği yere geri diksin diye Render sonrası tetikleme
@@ -451,7 +445,7 @@ public partial class Home : ComponentBase, IDisposable
         {
             var bekleyen = BekleyenKonumlar;
             BekleyenKonumlar = null;
-            await JS.InvokeVoidAsync("setPositions", System.Text.Json.JsonSerializer.Serialize(bekleyen));
+            await JS.InvokeVoidAsync("setPositions", JsonSerializer.Serialize(bekleyen));
         }
 
         // Barkod önizlemelerini çiz
@@ -463,14 +457,14 @@ public partial class Home : ComponentBase, IDisposable
             await JS.InvokeVoidAsync("initTouchKeyboard");
             await ListeYenile();
             var lastTemplate = await JS.InvokeAsync<string>("localStorage.getItem", "gulperi_secili_sablon");
-            try { TerminalServisi.RegisterLabels(KayitliSablonlar.Select(s => new BlazorApp1.Services.TerminalService.LabelDefinition(s.UrunId ?? "", s.Urun ?? "", s.Barkod ?? ""))); }
+            try { TerminalServisi.RegisterLabels(KayitliSablonlar.Select(s => new TerminalService.LabelDefinition(s.UrunId ?? "", s.Urun ?? "", s.Barkod ?? ""))); }
             catch (ArgumentException ex) { Bildirim = "Şablon ürün kaydı: " + ex.Message; }
             if (!string.IsNullOrEmpty(lastTemplate) && KayitliSablonlar.Any(x => x.SablonAdi == lastTemplate)) await SablonYukle(lastTemplate);
             var stok = await JS.InvokeAsync<string>("localStorage.getItem", "gunlukStok");
             var kayitliTarih = await JS.InvokeAsync<string>("localStorage.getItem", "gulperi_sayac_tarih");
             if (kayitliTarih == DateTime.Now.ToString("yyyy-MM-dd") && int.TryParse(stok, out int s)) GunlukSayac = s;
             var gecmis = await JS.InvokeAsync<string>("localStorage.getItem", "gulperi_gecmis");
-            try { Gecmis = System.Text.Json.JsonSerializer.Deserialize<List<BaskiKaydi>>(gecmis ?? "[]") ?? new(); }
+            try { Gecmis = JsonSerializer.Deserialize<List<BaskiKaydi>>(gecmis ?? "[]") ?? new(); }
             catch { Bildirim = "Baskı geçmişi okunamadı."; }
             var baglanti = EtiketBaglanti.CurrentSettings();
             SeciliPort = baglanti.Port; YaziciYolu = baglanti.Printer; KayitliDara = baglanti.Tare;
