@@ -284,10 +284,10 @@ public sealed class TerminalService
                 return repeated;
             }
             // Boxes still open are the original quantity minus all earlier undo quantities. For 5
-            // boxes with 2 already undone, undone is 3, and a request for 0 becomes 3.
-            int undone = original.Request.Quantity - state.Entries.Where(x => x.Request.Reverses == request.OriginalId).Sum(x => x.Request.Quantity);
-            int quantity = request.Quantity == 0 ? undone : request.Quantity;
-            if (quantity is < 1 || quantity > undone) throw new InvalidOperationException("Bu miktar zaten geri alındı veya işlem miktarından fazla.");
+            // boxes with 2 already undone, remaining is 3, and a request for 0 becomes 3.
+            int remaining = original.Request.Quantity - state.Entries.Where(x => x.Request.Reverses == request.OriginalId).Sum(x => x.Request.Quantity);
+            int quantity = request.Quantity == 0 ? remaining : request.Quantity;
+            if (quantity is < 1 || quantity > remaining) throw new InvalidOperationException("Bu miktar zaten geri alındı veya işlem miktarından fazla.");
             // Record stores grams per box × boxes, so the division is exact. An original of 1000 g
             // over 4 boxes undoing 1 box gives 250 g.
             int grams = original.Grams / original.Request.Quantity * quantity;
@@ -380,7 +380,7 @@ public sealed class TerminalService
             // The product lists are compared by their serialized JSON, since replacing a record by
             // index leaves the list reference the same. Aliases are only ever appended, so a
             // change in count is enough to detect them.
-            if (System.Text.Json.JsonSerializer.Serialize(next.Products, json) != System.Text.Json.JsonSerializer.Serialize(state.Products, json) || next.Aliases.Count != state.Aliases.Count) Persist(next);
+            if (JsonSerializer.Serialize(next.Products, json) != JsonSerializer.Serialize(state.Products, json) || next.Aliases.Count != state.Aliases.Count) Persist(next);
             return result;
         }
     }
@@ -393,15 +393,15 @@ public sealed class TerminalService
     static string RegisterLabelIn(State next, LabelDefinition label)
     {
         if (!Regex.IsMatch(label.Code ?? "", @"\A[0-9]{1,64}\z") || label.Code == "0000000000001") return label.Id;
-        var existingById = next.Products.FirstOrDefault(p => p.Id == label.Id && !p.Example)
+        var existingByIdOrName = next.Products.FirstOrDefault(p => p.Id == label.Id && !p.Example)
             ?? next.Products.FirstOrDefault(p => !p.Example && p.Name.Equals(label.Name, StringComparison.OrdinalIgnoreCase));
         var existingByCode = FindProduct(next, label.Code);
-        if (existingById is not null)
+        if (existingByIdOrName is not null)
         {
-            if (existingByCode is not null) { if (existingByCode.Id != existingById.Id) throw new ArgumentException($"Şablon kodu {label.Code} başka ürüne kayıtlı."); return existingById.Id; }
-            if (existingById.Code == "") next.Products[next.Products.IndexOf(existingById)] = existingById with { Code = label.Code };
-            else next.Aliases.Add(new ProductAlias(existingById.Id, label.Code));
-            return existingById.Id;
+            if (existingByCode is not null) { if (existingByCode.Id != existingByIdOrName.Id) throw new ArgumentException($"Şablon kodu {label.Code} başka ürüne kayıtlı."); return existingByIdOrName.Id; }
+            if (existingByIdOrName.Code == "") next.Products[next.Products.IndexOf(existingByIdOrName)] = existingByIdOrName with { Code = label.Code };
+            else next.Aliases.Add(new ProductAlias(existingByIdOrName.Id, label.Code));
+            return existingByIdOrName.Id;
         }
         // When only the code matches, the label maps to that product whatever its name.
         if (existingByCode is not null) return existingByCode.Id;
@@ -423,7 +423,7 @@ public sealed class TerminalService
         {
             var next = Copy();
             foreach (var label in labels.Take(1001)) RegisterLabelIn(next, label);
-            if (System.Text.Json.JsonSerializer.Serialize(next.Products, json) != System.Text.Json.JsonSerializer.Serialize(state.Products, json) || next.Aliases.Count != state.Aliases.Count) Persist(next);
+            if (JsonSerializer.Serialize(next.Products, json) != JsonSerializer.Serialize(state.Products, json) || next.Aliases.Count != state.Aliases.Count) Persist(next);
         }
     }
 }
