@@ -243,30 +243,30 @@ public sealed class CloudStockService : IDisposable
         await poolGate.WaitAsync();
         try
         {
-            if (!pools.TryGetValue(code, out var poolValue))
+            if (!pools.TryGetValue(code, out var pool))
             {
-                poolValue = new(); pools[code] = poolValue;
+                pool = new(); pools[code] = pool;
                 Write(Path.Combine(dir, "number-pools.json"), pools);
             }
             // A used-up pool is replaced by a new Pool that takes over any pending top-up id. A
             // freshly created empty pool is not replaced, so after a failed call the retry asks
             // again with the same Request id.
-            if (poolValue.Used >= poolValue.Numbers.Count)
+            if (pool.Used >= pool.Numbers.Count)
             {
-                if (poolValue.Numbers.Count > 0)
+                if (pool.Numbers.Count > 0)
                 {
-                    poolValue = new Pool { Request = poolValue.NextRequest != "" ? poolValue.NextRequest : Guid.NewGuid().ToString() };
-                    pools[code] = poolValue;
+                    pool = new Pool { Request = pool.NextRequest != "" ? pool.NextRequest : Guid.NewGuid().ToString() };
+                    pools[code] = pool;
                     Write(Path.Combine(dir, "number-pools.json"), pools);
                 }
-                var assigned = await Call("number-pool", new { id = poolValue.Request, device, code });
-                poolValue.Numbers = assigned.GetProperty("numbers").EnumerateArray().Select(e => e.GetString()!).ToList();
-                poolValue.Used = 0;
+                var assigned = await Call("number-pool", new { id = pool.Request, device, code });
+                pool.Numbers = assigned.GetProperty("numbers").EnumerateArray().Select(e => e.GetString()!).ToList();
+                pool.Used = 0;
                 Write(Path.Combine(dir, "number-pools.json"), pools);
             }
             // Used is raised and saved before the package is returned. With Used at 3 it returns
             // Numbers[3] and stores 4.
-            var ean = poolValue.Numbers[poolValue.Used++];
+            var ean = pool.Numbers[pool.Used++];
             Write(Path.Combine(dir, "number-pools.json"), pools);
             return new Package(id ?? Guid.NewGuid().ToString(), ean, grams) { Code = code, Product = product, Warehouse = warehouse };
         }
@@ -325,9 +325,9 @@ public sealed class CloudStockService : IDisposable
             List<Package> rows;
             lock (gate) { rows = Pending().Where(r => r.PrintStatus != "printing").Take(100).ToList(); }
             if (rows.Count == 0) nextSync = DateTimeOffset.UtcNow.AddMinutes(5);
-            var auto = rows.Where(r => r.Code == "").ToList();
-            var master = rows.Where(r => r.Code != "").ToList();
-            var response = await Call("production-batch", new { device, name = Environment.MachineName, rows = master, legacy = auto });
+            var legacy = rows.Where(r => r.Code == "").ToList();
+            var coded = rows.Where(r => r.Code != "").ToList();
+            var response = await Call("production-batch", new { device, name = Environment.MachineName, rows = coded, legacy });
             var accepted = response.GetProperty("accepted").EnumerateArray().Select(e => e.GetString()!).ToHashSet();
             lock (gate)
             {
