@@ -2,14 +2,11 @@
  * Sets up the web host on port 5121 across all interfaces, a single TerminalService over the data
  * folder, response headers added to every reply, and the Blazor pages plus a small JSON API. Every
  * API route except login needs a fixed X-App-Request value and the terminal key in X-Terminal-Key,
- * both checked by Authored. Service errors become HTTP codes: ArgumentException gives 400 and
+ * both checked by Authorized. Service errors become HTTP codes: ArgumentException gives 400 and
  * InvalidOperationException gives 409, each with the message as error.
  */
-using BlazorApp1;
 using BlazorApp1.Components;
 using BlazorApp1.Services;
-using System.IO.Ports;
-using System.Collections.Concurrent;
 using System.Text.Json;
 
 var builder = WebApplication.CreateBuilder(args);
@@ -64,10 +61,10 @@ app.MapPost("/api/terminal/login", (JsonElement body, TerminalService store) =>
     body.ValueKind == JsonValueKind.Object && body.TryGetProperty("key", out var key) && key.ValueKind == JsonValueKind.String && store.Authenticate(key.GetString()!)
         ? Results.Ok() : Results.Unauthorized());
 
-app.MapGet("/api/terminal", (HttpRequest request, TerminalService store) => Authored(request, store) ? Results.Ok(store.Snapshot()) : Results.Unauthorized());
+app.MapGet("/api/terminal", (HttpRequest request, TerminalService store) => Authorized(request, store) ? Results.Ok(store.Snapshot()) : Results.Unauthorized());
 app.MapPost("/api/terminal/movements/undo", (HttpRequest request, TerminalService.UndoRequest undo, TerminalService store) =>
 {
-    try { return Authored(request, store) ? Results.Ok(store.Undo(undo)) : Results.Unauthorized(); }
+    try { return Authorized(request, store) ? Results.Ok(store.Undo(undo)) : Results.Unauthorized(); }
     catch (ArgumentException ex) { return Results.BadRequest(new { error = ex.Message }); }
     catch (InvalidOperationException ex) { return Results.Conflict(new { error = ex.Message }); }
 });
@@ -75,14 +72,14 @@ app.MapPost("/api/terminal/movements/undo", (HttpRequest request, TerminalServic
 app.MapPut("/api/terminal/configuration", (HttpRequest request, TerminalService.Configuration configuration, TerminalService store) =>
 {
     // A successful change answers with the refreshed catalog, including alias rows.
-    try { if (!Authored(request, store)) return Results.Unauthorized(); store.Configure(configuration); return Results.Ok(store.Catalog()); }
+    try { if (!Authorized(request, store)) return Results.Unauthorized(); store.Configure(configuration); return Results.Ok(store.Catalog()); }
     catch (ArgumentException ex) { return Results.BadRequest(new { error = ex.Message }); }
     catch (InvalidOperationException ex) { return Results.Conflict(new { error = ex.Message }); }
 });
 
 // Both headers must match exactly. A missing key header becomes an empty string, which
 // Authenticate rejects.
-bool Authored(HttpRequest request, TerminalService store) =>
+bool Authorized(HttpRequest request, TerminalService store) =>
     string.Equals(request.Headers["X-App-Request"], "barkod-terminal", StringComparison.Ordinal) &&
     store.Authenticate(request.Headers["X-Terminal-Key"].ToString());
 

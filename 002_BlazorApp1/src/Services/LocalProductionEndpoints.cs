@@ -6,9 +6,6 @@
  * LabelBridgeService. Any exception thrown inside the actions is returned as a 409 with its
  * message.
  */
-using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Mvc;
-using Microsoft.JSInterop;
 using System.Text.Json;
 
 namespace BlazorApp1.Services;
@@ -46,7 +43,7 @@ public static class LocalProductionEndpoints
                         long created = j.GetProperty("created").GetInt64();
                         // A sent job's message is replaced only once the cloud no longer lists its
                         // id as pending. Otherwise the bridge's own message is kept.
-                        string message = j.GetProperty("status").GetString() == "sent" && !cloud.IsPending(j.GetProperty("id").GetString()!) ? "Etiket gönderildi · Merkez stok kaydedildi." : j.GetProperty("message").GetString()!;
+                        string message = status == "sent" && !cloud.IsPending(id) ? "Etiket gönderildi · Merkez stok kaydedildi." : j.GetProperty("message").GetString()!;
                         return new { id, device, status, barcode, created, message };
                     });
                     return Results.Json(new { templates, warehouses = state.GetProperty("warehouses"), products = state.GetProperty("products"), devices = new object[] { bridge.Snapshot(cloud.DeviceId) }, jobs = localJobs, csrf = "local-only", pending = cloud.PendingCount, error = cloud.LastError });
@@ -64,8 +61,7 @@ public static class LocalProductionEndpoints
                     // payload.manual is true. The warehouse must equal one cached warehouse
                     // string. Example: grams 150000 passes only when manual is true.
                     if (!System.Text.RegularExpressions.Regex.IsMatch(code, "^[0-9]{1,64}$") || string.IsNullOrWhiteSpace(product) || System.Text.Encoding.UTF8.GetByteCount(product) > 160 || grams < 0 || grams > (payload.TryGetProperty("manual", out var manual) && manual.GetBoolean() ? 9999999 : 99999) || !cloud.Cache.GetProperty("warehouses").EnumerateArray().Any(w => w.GetString() == warehouse)) return Results.Json(new { error = "Ürün, ana barkod, kilo veya depo geçersiz." }, statusCode: 400);
-                    object result = await bridge.PrintLocal(job.GetProperty("id").GetString(), job.GetProperty("payload"));
-                    return Results.Json(result);
+                    return Results.Json(await bridge.PrintLocal(job.GetProperty("id").GetString(), payload));
                 }
                 // Any other action, including print-queue sent as GET, is refused.
                 return Results.Json(new { error = "Şablon düzenleme merkezdeki admin panelinden yapılır." }, statusCode: 403);

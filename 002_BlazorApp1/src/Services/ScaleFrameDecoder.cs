@@ -4,10 +4,7 @@
  * span several chunks.
  */
 using System.Collections.Generic;
-using System.IO.Ports;
-using System.Linq;
 using System.Text;
-using System.Text.Json;
 
 namespace BlazorApp1.Services
 {

@@ -6,7 +6,6 @@
  * read by the public properties and Diagnostics are guarded by gate. A confirmed setting is kept
  * in memory and saved as JSON, so the next scan tries it first.
  */
-using System.Collections.Concurrent;
 using System.IO.Ports;
 using System.Text;
 using System.Text.Json;
