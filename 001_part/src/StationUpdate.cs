@@ -123,10 +123,10 @@ public static class StationUpdate
             var rel = kv.Key.Replace('/', Path.DirectorySeparatorChar);
             if (IsProtected(rel))
                 throw new IOException("Paket, bilgisayara özel kayıt içeriyor; güncelleme durduruldu.");
-            var source_file = Child(source, rel);
-            if (!File.Exists(source_file) || Hash(source_file) != kv.Value)
+            var sourceFile = Child(source, rel);
+            if (!File.Exists(sourceFile) || Hash(sourceFile) != kv.Value)
                 throw new IOException("Güncelleme dosyası eksik veya bozuk: " + rel);
-            items.Add(new KeyValuePair<string, string>(rel, source_file));
+            items.Add(new KeyValuePair<string, string>(rel, sourceFile));
         }
         if (!expected.ContainsKey("BlazorApp1.dll") || !expected.ContainsKey("BlazorApp1.exe"))
             throw new IOException("Program dosyaları pakette eksik.");

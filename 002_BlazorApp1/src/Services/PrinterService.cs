@@ -9,12 +9,12 @@ namespace BlazorApp1.Services
     {
         public void EtiketYazdir(string urun, string kilo, string barkod, string parti, double x, double y) { try
             {
-                string zpl = "N\n";
-                zpl += FormattableString.Invariant($"A{x},{y},0,4,1,1,N,\"{urun}\"\n");
-                zpl += FormattableString.Invariant($"A{x},{y + 50},0,3,1,1,N,\"{kilo} KG\"\n");
-                zpl += FormattableString.Invariant($"B{x},{y + 120},0,1,2,2,100,B,\"{barkod}\"\n");
-                zpl += "P1\n";
-                File.WriteAllText(@"C:\temp\etiket.txt", zpl);
+                string epl = "N\n";
+                epl += FormattableString.Invariant($"A{x},{y},0,4,1,1,N,\"{urun}\"\n");
+                epl += FormattableString.Invariant($"A{x},{y + 50},0,3,1,1,N,\"{kilo} KG\"\n");
+                epl += FormattableString.Invariant($"B{x},{y + 120},0,1,2,2,100,B,\"{barkod}\"\n");
+                epl += "P1\n";
+                File.WriteAllText(@"C:\temp\etiket.txt", epl);
             }
             catch (Exception ex) { Console.WriteLine("Yazıcı hatası: " + ex.Message); throw; }
         }
